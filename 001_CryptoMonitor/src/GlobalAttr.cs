@@ -82,10 +82,10 @@ namespace CryptoMonitor
 		{
 			for (int i = 0; i < filterList_.Count; i++)
 			{
-				// Only FilterMask decides a duplicate, compared case-sensitively, so masks
-				// differing only in letter case are both added. The reparse mask is ignored. On a
-				// duplicate nothing is added and Newrule is null.
-				if (String.Compare(filterList_[i].FilterMask, filterMask) == 0)
+				// Only FilterMask decides a duplicate, compared ignoring case as Windows file masks
+				// are, so masks differing only in letter case are one rule. The reparse mask is
+				// ignored. On a duplicate nothing is added and Newrule is null.
+				if (String.Compare(filterList_[i].FilterMask, filterMask, StringComparison.OrdinalIgnoreCase) == 0)
 				{
 					Newrule = null;
 					return false;

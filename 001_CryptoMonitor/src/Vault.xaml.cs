@@ -285,6 +285,7 @@ namespace CryptoMonitor
                     // The trailing '|' is trimmed, though RemoveEmptyEntries in the split would
                     // drop the empty piece anyway.
                     _files = _files.TrimEnd(new Char[] { '|' });
+                    filelabel.Visibility = System.Windows.Visibility.Visible;
                     bgwChecker.RunWorkerAsync(new BGArg("copy", _files));
                 }
             }
