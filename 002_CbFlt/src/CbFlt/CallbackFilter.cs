@@ -277,7 +277,7 @@ namespace CbFlt
 
                         // The rule cache's list head lives in native memory, not on the managed
                         // heap. Only Cleanup releases it, through Module1.delete.
-                        mListHead = (_LIST_ENTRY*)(Module1.@new(8/*sizeof(_LIST_ENTRY)*/));
+                        mListHead = (_LIST_ENTRY*)(Module1.@new((uint)sizeof(_LIST_ENTRY)));
                         mTag = null;
                         bool isoK = false;
                         try
@@ -568,9 +568,7 @@ namespace CbFlt
                         int retVal;
                         if (!mFilterActive)
                         {
-                                // In the cache path the rule is stored with a null EA name,
-                                // whatever EaName was passed.
-                                retVal = (Module1.CbFltAcceptRuleToCache(mListHead, charsMask, null, (uint)AccessFlag, 0, 1));
+                                retVal = (Module1.CbFltAcceptRuleToCache(mListHead, charsMask, charsEaName, (uint)AccessFlag, 0, 1));
                         }
                         else
                         {
@@ -759,9 +757,7 @@ namespace CbFlt
                         int result = 0;
                         if (!mFilterActive)
                         {
-                                // The cached pass-through access rule drops EaName; only the
-                                // active path sends it.
-                                result = Module1.CbFltAcceptRuleToCache(mListHead, charsMask, null, (uint)AccessFlag, 0, 2);
+                                result = Module1.CbFltAcceptRuleToCache(mListHead, charsMask, charsEaName, (uint)AccessFlag, 0, 2);
                         }
                         else
                         {
@@ -1504,8 +1500,7 @@ namespace CbFlt
                         get { return mOnCanFileBeDeletedC; }
                         set
                         {
-                                // This setter and OnPostCanFileBeDeletedC have no inactive check,
-                                // so they can be replaced while the filter is active.
+                                CheckInactive();
                                 mOnCanFileBeDeletedC = value;
                         }
                 }
@@ -1518,6 +1513,7 @@ namespace CbFlt
                         get { return mOnPostCanFileBeDeletedC; }
                         set
                         {
+                                CheckInactive();
                                 mOnPostCanFileBeDeletedC = value;
                         }
                 }
