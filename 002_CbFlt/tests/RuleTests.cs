@@ -155,6 +155,7 @@ namespace CbFlt.Tests
             filter.Dispose();
             Assert.False(filter.Active);
             Assert.Equal(new[] { 1, 1, volumesAttached, volumesAttached }, new[] { attached, detached, volumesAttached, volumesDetached });
+            filter.Dispose();
         }
     }
 }

@@ -279,7 +279,8 @@ namespace CbFlt
 
         internal static int CbFltGetDefaultRulesCount(sbyte* ProductName)
         {
-            return DefaultRules.ContainsKey(new string(ProductName)) ? 1 : 0;
+            List<KeyValuePair<string, uint>> rules;
+            return DefaultRules.TryGetValue(new string(ProductName), out rules) ? rules.Count : 0;
         }
 
         internal static int CbFltDisableDefaultRules(sbyte* ProductName)

@@ -351,9 +351,13 @@ namespace CbFlt
                 {
                         // Cleanup2 must run first. It detaches the filter and clears both rule
                         // kinds from the cache by walking mListHead, so deleting the head first
-                        // would leave those calls walking freed memory.
+                        // would leave those calls walking freed memory. A second call finds the
+                        // head already freed and set to null, and does nothing.
+                        if (mListHead == null)
+                                return;
                         Cleanup2();
                         Module1.delete(mListHead);
+                        mListHead = null;
                 }
                 /// <summary>
                 /// Cleanup
@@ -502,9 +506,8 @@ namespace CbFlt
                 unsafe public int GetFilterDefaultCount(string ProductName)
                 {
                         sbyte* pPath = (sbyte*)Marshal.StringToHGlobalAnsi(ProductName).ToPointer();
-                        // The result is 1 only when the native call returns exactly 1. Any other
-                        // value, including a larger count, is reported as 0.
-                        byte ret = (1 == Module1.CbFltGetDefaultRulesCount(pPath)) ? (byte)1 : (byte)0;
+                        // The native call returns the number of default rules.
+                        byte ret = (Module1.CbFltGetDefaultRulesCount(pPath) > 0) ? (byte)1 : (byte)0;
                         Marshal.FreeHGlobal((IntPtr)pPath);
                         return ret;
                 }
@@ -1850,10 +1853,10 @@ namespace CbFlt
                         {
                                 try
                                 {
-                                        // The finalizer path runs Cleanup2 only: it detaches the
-                                        // filter and clears the rules, then calls the base with
+                                        // The finalizer path also runs the full Cleanup, so the
+                                        // native list head is deleted, then calls the base with
                                         // false.
-                                        Cleanup2();
+                                        Cleanup();
                                 }
                                 finally
                                 {
