@@ -68,6 +68,7 @@ namespace CryptoMonitor
             }
 
             proc.WaitForExit();
+            proc.Dispose();
 
             // Success is judged only by the text "ERROR" in the helper's output, not by its exit
             // code.

@@ -35,7 +35,7 @@ namespace CryptoMonitor
         private ObservableCollection<LVConstructor> _LVConstructorCollection = new ObservableCollection<LVConstructor>();
         /// <summary>
         /// A single worker runs every action. RunWorkerAsync throws if a previous action is still
-        /// running.
+        /// running, so the buttons check VaultBusy first.
         /// </summary>
         private BackgroundWorker bgwChecker = new BackgroundWorker();
 
@@ -74,15 +74,17 @@ namespace CryptoMonitor
                         // enumeration order. The icon is also fetched on the UI thread.
                         this.Dispatcher.Invoke((Action)(() =>
                         {
+                            System.Drawing.Icon icon = Fetch_icon.geticon(info.FullName);
                             _LVConstructorCollection.Add(
                                 new LVConstructor(
-                                    Bitmap2BitmapImage(Fetch_icon.geticon(info.FullName).ToBitmap()),
+                                    Bitmap2BitmapImage(icon.ToBitmap()),
                                     info.Name,
                                     SizeSuffix(info.Length),
                                     info.CreationTime.ToString(),
                                     info.FullName
                                 )
                             );
+                            icon.Dispose();
                         }));
                     }
                 }
@@ -99,17 +101,20 @@ namespace CryptoMonitor
                 string[] files = arg.Info.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
 
                 int cnt = 0;
+                string failed = "";
 
                 foreach (string file in files)
                 {
                     try
                     {
                         // Overwrites a vault file with the same name. A file that fails to copy is
-                        // skipped but still counted below.
+                        // skipped, counted below as handled, and named to the user at the end.
                         File.Copy(file, Properties.Settings.Default.VaultFolder + @"\" + System.IO.Path.GetFileName(file), true);
                     }
-                    catch
-                    { }
+                    catch (Exception er)
+                    {
+                        failed += file + ": " + er.Message + Environment.NewLine;
+                    }
 
                     cnt++;
 
@@ -117,6 +122,9 @@ namespace CryptoMonitor
                     // total, so ProgressChanged shows "Files: 3/10" rather than a percent.
                     bgwChecker.ReportProgress(cnt, files.Length); // Positive number is progress
                 }
+
+                if (failed != "")
+                    this.Dispatcher.Invoke((Action)(() => MessageBox.Show("These files were not copied to the vault:" + Environment.NewLine + failed, "CryptoMonitor - Secure Vault")));
 
                 e.Result = "copy";
             }
@@ -186,14 +194,21 @@ namespace CryptoMonitor
         }
                 
         //---------------
+        [DllImport("gdi32")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
+        // The bitmap and its GDI copy are released once WPF has copied the pixels.
         private BitmapSource Bitmap2BitmapImage(System.Drawing.Bitmap bitmap)
         {
+            IntPtr hBitmap = bitmap.GetHbitmap();
             var output = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                             bitmap.GetHbitmap(),
+                             hBitmap,
                              IntPtr.Zero,
                              System.Windows.Int32Rect.Empty,
                              BitmapSizeOptions.FromEmptyOptions());
 
+            DeleteObject(hBitmap);
+            bitmap.Dispose();
             return output;
         }
                 
@@ -285,12 +300,23 @@ namespace CryptoMonitor
                     // The trailing '|' is trimmed, though RemoveEmptyEntries in the split would
                     // drop the empty piece anyway.
                     _files = _files.TrimEnd(new Char[] { '|' });
+                    if (VaultBusy())
+                        return;
                     filelabel.Visibility = System.Windows.Visibility.Visible;
                     bgwChecker.RunWorkerAsync(new BGArg("copy", _files));
                 }
             }
         }
                 
+        // The worker runs one action at a time: while it is busy the user is told, and nothing is
+        // copied or deleted.
+        private bool VaultBusy()
+        {
+            if (bgwChecker.IsBusy)
+                MessageBox.Show("The vault is still busy. Please try again when the list is shown.", "CryptoMonitor - Secure Vault");
+            return bgwChecker.IsBusy;
+        }
+
         //---------------
         private void RemFileButton_Click(object sender, RoutedEventArgs e)
         {
@@ -305,6 +331,8 @@ namespace CryptoMonitor
                 // rather than removing one row.
                 LVConstructor gvc = (LVConstructor)myListView.SelectedItem;
 
+                if (VaultBusy())
+                    return;
                 File.Delete(gvc.Fullname);                
 
                 _LVConstructorCollection.Clear();
@@ -397,9 +425,16 @@ namespace CryptoMonitor
             ref SHFILEINFO psfi,   int cbFileInfo,
             int uFlags);
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         private struct SHFILEINFO
         {
             public IntPtr hIcon;
+            public int iIcon;
+            public uint dwAttributes;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+            public string szDisplayName;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)]
+            public string szTypeName;
         }
 
         public static System.Drawing.Icon geticon(string fName)
@@ -415,6 +450,10 @@ namespace CryptoMonitor
             {
 
             }
+
+            // With no icon from the shell, the file gets the plain application icon.
+            if (shinfo.hIcon == IntPtr.Zero)
+                return (System.Drawing.Icon)System.Drawing.SystemIcons.Application.Clone();
 
             // Icon.FromHandle does not own the handle, so the icon is cloned before the handle is
             // destroyed on the next line.
